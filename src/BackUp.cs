@@ -1,0 +1,9 @@
+namespace Setting
+{
+    // バックアップ対象フォルダーの設定
+    class BackUp
+    {
+        public string strTargetDir;
+        public string strDestSubFolderName;
+    }
+}
