@@ -58,9 +58,10 @@ namespace DirectoryConnect
                         catch (Exception ex)
                         {
                             // コピーできないファイルがあっても処理は続ける
+                            string _strFailure = _strFile + "（" + ex.Message + "）";
                             _iResult = -1;
-                            message(Environment.NewLine + "コピーに失敗しました：" + _strFile + "（" + ex.Message + "）" + Environment.NewLine);
-                            _sbResult.AppendLine("コピー失敗：" + _strFile + "（" + ex.Message + "）");
+                            message(Environment.NewLine + "コピーに失敗しました：" + _strFailure + Environment.NewLine);
+                            _sbResult.AppendLine("コピー失敗：" + _strFailure);
                         }
                         _lProgress++;
                         _lOverallProgress++;

@@ -76,10 +76,11 @@ namespace dirBackUp.Tests
 
             string _strLogName = "dirBackUp_" + System.IO.Path.GetFileName(_strStampDir.TrimEnd('/')) + ".log";
             string _strLogFile = (logChecked == "1" ? _strStampDir : _strRoot + "/log/") + _strLogName;
+            string[] _strLogLines = System.IO.File.ReadAllLines(_strLogFile);
             Assert.Equal(new string[] { "バックアップ処理が問題なく完了しました。", "",
                 _strRoot + "/src1/ → " + _strStampDir + "one/：2 / 2 ファイルをコピーしました。",
-                _strRoot + "/src2/ → " + _strStampDir + "two/：1 / 1 ファイルをコピーしました。", "" }, System.IO.File.ReadAllLines(_strLogFile));
-            foreach (string _strLine in System.IO.File.ReadAllLines(_strLogFile))
+                _strRoot + "/src2/ → " + _strStampDir + "two/：1 / 1 ファイルをコピーしました。", "" }, _strLogLines);
+            foreach (string _strLine in _strLogLines)
             {
                 Assert.Contains(_strLine, _strOut);
             }
