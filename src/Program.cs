@@ -113,8 +113,9 @@ namespace dirBackUp
                             _backUp.strTargetDir = _backUp.strTargetDir + System.IO.Path.DirectorySeparatorChar;
                         }
                         // The subfolder name gets a separator too, so each pair below ends in a
-                        // directory path such as "C:\data\" + "|" + "D:\bk\20240101-120000\docs\".
-                        if (_backUp.strDestSubFolderName[_backUp.strDestSubFolderName.Length - 1] != System.IO.Path.DirectorySeparatorChar)
+                        // directory path such as "C:\data\" + "|" + "D:\bk\20240101-120000\docs\";
+                        // an empty name copies the target straight into the dated folder.
+                        if (_backUp.strDestSubFolderName != "" && _backUp.strDestSubFolderName[_backUp.strDestSubFolderName.Length - 1] != System.IO.Path.DirectorySeparatorChar)
                         {
                             _backUp.strDestSubFolderName = _backUp.strDestSubFolderName + System.IO.Path.DirectorySeparatorChar;
                         }

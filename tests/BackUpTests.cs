@@ -35,10 +35,12 @@ namespace dirBackUp.Tests
         }
 
         [Theory]
-        [InlineData("0", true)]
-        [InlineData("1", true)]
-        [InlineData("0", false)]
-        public void MainBacksUpTargetsAndWritesLog(string logChecked, bool targetExists)
+        [InlineData("0", true, "two")]
+        [InlineData("1", true, "two")]
+        [InlineData("0", false, "two")]
+        // サブフォルダー名が空なら日付のフォルダーへ直接コピーする
+        [InlineData("0", true, "")]
+        public void MainBacksUpTargetsAndWritesLog(string logChecked, bool targetExists, string subFolder)
         {
             string _strRoot = NewFolder();
             string _strDest = _strRoot + "/dest";
@@ -56,7 +58,7 @@ namespace dirBackUp.Tests
             System.IO.File.WriteAllText(_strRoot + "/src1/sub/deep/b.txt", "b");
             System.IO.File.WriteAllText(_strRoot + "/src2/c.txt", "c");
             System.IO.File.WriteAllLines(_strRoot + "/dirBackUp.dat", new string[] { "logfolder|" + _strRoot + "/log", "logchecked|" + logChecked,
-                "destination|" + _strDest, "target1|" + _strRoot + "/src1|one", "target2|" + _strTarget2 + "|two" });
+                "destination|" + _strDest, "target1|" + _strRoot + "/src1|one", "target2|" + _strTarget2 + "|" + subFolder });
 
             string _strOut = RunProgram(_strRoot);
 
@@ -71,7 +73,8 @@ namespace dirBackUp.Tests
             Assert.Equal("a", System.IO.File.ReadAllText(_strStampDir + "one/a.txt"));
             Assert.Equal("b", System.IO.File.ReadAllText(_strStampDir + "one/sub/deep/b.txt"));
             Assert.True(System.IO.Directory.Exists(_strStampDir + "one/empty"));
-            Assert.Equal("c", System.IO.File.ReadAllText(_strStampDir + "two/c.txt"));
+            string _strTarget2Dest = _strStampDir + (subFolder == "" ? "" : subFolder + "/");
+            Assert.Equal("c", System.IO.File.ReadAllText(_strTarget2Dest + "c.txt"));
             Assert.Contains("現在 33 % 処理が完了しています。", _strOut);
 
             string _strLogName = "dirBackUp_" + System.IO.Path.GetFileName(_strStampDir.TrimEnd('/')) + ".log";
@@ -79,7 +82,7 @@ namespace dirBackUp.Tests
             string[] _strLogLines = System.IO.File.ReadAllLines(_strLogFile);
             Assert.Equal(new string[] { "バックアップ処理が問題なく完了しました。", "",
                 _strRoot + "/src1/ → " + _strStampDir + "one/：2 / 2 ファイルをコピーしました。",
-                _strRoot + "/src2/ → " + _strStampDir + "two/：1 / 1 ファイルをコピーしました。", "" }, _strLogLines);
+                _strRoot + "/src2/ → " + _strTarget2Dest + "：1 / 1 ファイルをコピーしました。", "" }, _strLogLines);
             foreach (string _strLine in _strLogLines)
             {
                 Assert.Contains(_strLine, _strOut);
