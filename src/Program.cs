@@ -229,7 +229,7 @@ namespace dirBackUp
                 // For example, 8000 of 12345 files gives 64.80 and rounds to 65; a zero
                 // overallFileCount would give NaN or infinity, not an exception, since this is
                 // floating-point division.
-                _dPercentage = (double)overallProgress / (double)overallFileCount * 100.0;
+                _dPercentage = (double)overallProgress / overallFileCount * 100.0;
                 _dPercentage = Math.Round(_dPercentage, MidpointRounding.AwayFromZero);
                 Console.CursorLeft = 0;
                 Console.Write("現在 " + _dPercentage.ToString() + " % 処理が完了しています。");
